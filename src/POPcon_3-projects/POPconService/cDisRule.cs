@@ -224,7 +224,7 @@ namespace POPcon
 
             this.THEN = copyfrom.THEN;
             this.THEN_Parameter = copyfrom.THEN_Parameter;
-
+            this.Stop_Rule_Processing_here = copyfrom.Stop_Rule_Processing_here;
         }
 
         public override string ToString()
