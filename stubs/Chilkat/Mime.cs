@@ -11,6 +11,9 @@ namespace Chilkat
         private MimeMessage message;
         private MimeEntity entity;
 
+        // every leaf part of the message: its text bodies and its attachments
+        private List<MimeEntity> parts = new List<MimeEntity>();
+
         public Mime()
         {
         }
@@ -31,6 +34,7 @@ namespace Chilkat
         {
             message = MimeMessage.Load(filename);
             entity = message.Body;
+            parts = message.BodyParts.ToList();
         }
 
         // replaces the header of that name, or adds it where there is none
@@ -47,20 +51,14 @@ namespace Chilkat
             message.WriteTo(options, filename);
         }
 
-        // every leaf part of the message: its text bodies and its attachments
-        private List<MimeEntity> Parts
-        {
-            get { return message == null ? new List<MimeEntity>() : message.BodyParts.ToList(); }
-        }
-
         public int NumParts
         {
-            get { return Parts.Count; }
+            get { return parts.Count; }
         }
 
         public Mime GetPart(int index)
         {
-            return new Mime(Parts[index]);
+            return new Mime(parts[index]);
         }
 
         public string Filename
