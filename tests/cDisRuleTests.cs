@@ -180,6 +180,8 @@ namespace BackEnd.Tests
 
             Assert_same_rule(rule, read);
             Assert.DoesNotContain("Müller", File.ReadAllText(filename));
+
+            new cDisRule().WriteToProfile(new ccXML_File(filename), "Rule1");
         }
 
         [Fact]
@@ -222,6 +224,8 @@ namespace BackEnd.Tests
 
             copy.DisRuleIFs[0].IF_Parameter = "changed";
             Assert.Equal("eve@", rule.DisRuleIFs[0].IF_Parameter);
+
+            Assert.Empty(new cDisRule(new cDisRule()).DisRuleIFs);
         }
     }
 }

@@ -32,6 +32,17 @@ namespace BackEnd.Tests
             Assert.Equal("ann@other.org", read.msgs[0].from);
             Assert.Equal("", read.msgs[0].to);
             Assert.Equal("Invoice", read.msgs[0].subject);
+
+            read.msgs.Add(new Not_storable());
+            read.Write_to_file();
+            cMessages_already_downloaded kept = new cMessages_already_downloaded(account);
+            kept.Read_from_file();
+            Assert.Single(kept.msgs);
+        }
+
+        // a list entry that the serializer refuses, so that writing the list fails partway
+        public class Not_storable : cMessage_already_downloaded
+        {
         }
 
         [Fact]

@@ -181,6 +181,7 @@ namespace POPcon
         public cDisRule()
         {
             this.Name = "";
+            this.DisRuleIFs = new cDisRuleIF[0];
             this.connected_by = DisRuleIFCon.eAND;
 
             this.THEN = eTHEN.eRedirectTo;

@@ -179,9 +179,11 @@ namespace POPcon
                 }
 
                 XmlSerializer serializer = new XmlSerializer(typeof(List<cMessage_already_downloaded>));
-                TextWriter textWriter = new StreamWriter(filename);
+                MemoryStream buffer = new MemoryStream();
+                TextWriter textWriter = new StreamWriter(buffer);
                 serializer.Serialize(textWriter, this.msgs);
                 textWriter.Close();
+                File.WriteAllBytes(filename, buffer.ToArray());
             }
             catch (Exception ex)
             {
