@@ -312,20 +312,20 @@ namespace POPcon
                 {
                     case eTHEN.eRedirectTo:
                         msg.recipients = THEN_Parameter;
-                        whatdiditdo = string.Format(Strings.str93, this.Name, this.THEN_Parameter);
+                        whatdiditdo = string.Format(Strings.strRuleActionRedirect, this.Name, this.THEN_Parameter);
                         break;
 
                     case eTHEN.eCopyTo:
                         QueuedEmail recm = new QueuedEmail(msg);
                         recm.recipients = THEN_Parameter;
                         Queue.Add(recm);
-                        whatdiditdo = string.Format(Strings.str94, this.Name, this.THEN_Parameter);
+                        whatdiditdo = string.Format(Strings.strRuleActionCopy, this.Name, this.THEN_Parameter);
                         break;
 
                     case eTHEN.eDrop:
                         msg.done = true;
                         msg.Delete_File();
-                        whatdiditdo = string.Format(Strings.str95, this.Name);
+                        whatdiditdo = string.Format(Strings.strRuleActionDrop, this.Name);
                         break;
                 }
 

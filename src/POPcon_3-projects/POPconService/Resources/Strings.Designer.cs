@@ -62,19 +62,19 @@ namespace POPconService.Resources
             get { return ResourceManager.GetString("strRuleCondHeader", Culture); }
         }
 
-        internal static string str93
+        internal static string strRuleActionRedirect
         {
-            get { return ResourceManager.GetString("str93", Culture); }
+            get { return ResourceManager.GetString("strRuleActionRedirect", Culture); }
         }
 
-        internal static string str94
+        internal static string strRuleActionCopy
         {
-            get { return ResourceManager.GetString("str94", Culture); }
+            get { return ResourceManager.GetString("strRuleActionCopy", Culture); }
         }
 
-        internal static string str95
+        internal static string strRuleActionDrop
         {
-            get { return ResourceManager.GetString("str95", Culture); }
+            get { return ResourceManager.GetString("strRuleActionDrop", Culture); }
         }
     }
 }
