@@ -327,7 +327,7 @@ namespace POPcon
                 HeaderFieldName = email.GetHeaderFieldName(i).ToUpper();
                 HeaderFieldValue = email.GetHeaderFieldValue(i);
 
-                for (int h = 0; h < (from s in Header_Names select s).Count(); h++)
+                for (int h = 0; h < Header_Names.Length; h++)
                 {
                     if (Header_Names[h].ToUpper() == HeaderFieldName && Enabled_Headers[h] == true)
                     {
